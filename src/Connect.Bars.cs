@@ -28,7 +28,7 @@ namespace DordeZo.OutlookAddin
         {
             // A hidden bar is made when it is shown again (ShowBars), and no pane can be made
             // before Outlook hands over its factory.
-            if (!BarSetting.Show || _panes == null || explorer == null || _bars.ContainsKey(explorer))
+            if (!BarSetting.Show || _panes == null || _bars.ContainsKey(explorer))
                 return;
 
             var pane = _panes.CreateCTP("AllMailFound.SearchBar", "AllMailFound", explorer);

@@ -38,8 +38,7 @@ namespace OutlookStandIn
 
         public IEnumerator GetEnumerator() => _windows.ToList().GetEnumerator();
 
-        /// <summary>The open windows and their panes, for a reader of this stand-in.</summary>
-        public IReadOnlyList<Window> Windows => _windows;
+        /// <summary>The panes in the open windows, for a reader of this stand-in.</summary>
         public IReadOnlyList<Pane> Panes => _panes;
 
         /// <summary>Loads the add-in as Outlook does at its start, with one window open.</summary>
