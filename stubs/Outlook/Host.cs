@@ -53,13 +53,13 @@ namespace OutlookStandIn
             _ribbon = string.IsNullOrEmpty(xml) ? new XElement("customUI") : XElement.Parse(xml);
             var onLoad = (string)_ribbon.Attribute("onLoad");
             if (onLoad != null)
-                Call(onLoad, (IRibbonUI)this);
+                Call(onLoad, this);
             foreach (var control in _ribbon.Descendants().Where(e => e.Attribute("getImage") != null))
             {
                 var picture = Call((string)control.Attribute("getImage"), ControlFor(control));
                 Print($"{control.Attribute("id")?.Value}: {(picture == null ? "no picture" : "a picture")}");
             }
-            Call("CTPFactoryAvailable", (ICTPFactory)this);
+            Call("CTPFactoryAvailable", this);
             Call("OnStartupComplete", custom);
             LayOut();
         }
