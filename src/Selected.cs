@@ -16,9 +16,9 @@ namespace DordeZo.OutlookAddin
             if (context == null) return null;
             try
             {
-                dynamic window = context;
+                dynamic selection = context;
                 // Outlook collections are 1-based, so [1] is the first selected item.
-                return window.Count > 0 ? window[1] : null;
+                return selection.Count > 0 ? selection[1] : null;
             }
             finally
             {
