@@ -28,10 +28,10 @@ namespace DordeZo.OutlookAddin
         {
             // A hidden bar is made when it is shown again (ShowBars), and no pane can be made
             // before Outlook hands over its factory.
-            if (!BarSetting.Show || _panes == null || _bars.ContainsKey(explorer))
+            if (!BarSetting.Show || _paneFactory == null || _bars.ContainsKey(explorer))
                 return;
 
-            var pane = _panes.CreateCTP("AllMailFound.SearchBar", "AllMailFound", explorer);
+            var pane = _paneFactory.CreateCTP("AllMailFound.SearchBar", "AllMailFound", explorer);
             _bars[explorer] = pane;
             // Explorer has a Close method too, so the event is reached through its event interface.
             ((ExplorerEvents_10_Event)explorer).Close += () => RemoveBar(explorer);

@@ -33,7 +33,7 @@ namespace DordeZo.OutlookAddin
 
         private Application _outlook;
         private Explorers _explorers;
-        private ICTPFactory _panes;
+        private ICTPFactory _paneFactory;
         private IRibbonUI _ribbon;
 
         // True while we are moving a pane ourselves, so it is not mistaken for the user.
@@ -64,7 +64,7 @@ namespace DordeZo.OutlookAddin
         /// <summary>Outlook offers the add-ins that asked for custom task panes one factory.</summary>
         public void CTPFactoryAvailable(ICTPFactory factory)
         {
-            _panes = factory;
+            _paneFactory = factory;
         }
 
         /// <summary>Put a pane on a side of Outlook or let it float, with a size that fits.</summary>
@@ -212,8 +212,8 @@ namespace DordeZo.OutlookAddin
         private void RemoveAllBars()
         {
             // The keys are copied first because RemoveBar changes _bars while the loop walks it.
-            foreach (var e in new List<Explorer>(_bars.Keys))
-                RemoveBar(e);
+            foreach (var explorer in new List<Explorer>(_bars.Keys))
+                RemoveBar(explorer);
         }
 
         /// <summary>Show or hide the bar in every Outlook window and remember the choice.</summary>
