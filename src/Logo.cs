@@ -59,9 +59,8 @@ namespace DordeZo.OutlookAddin
                     Type = 3, // PICTYPE_ICON
                     Handle = hIcon,
                 };
-                // IPictureDisp
-                Guid picture = new Guid("7BF80981-BF32-101A-8BBB-00AA00300CAB");
-                return OleCreatePictureIndirect(ref desc, ref picture, true);
+                Guid pictureDispIid = new Guid("7BF80981-BF32-101A-8BBB-00AA00300CAB");
+                return OleCreatePictureIndirect(ref desc, ref pictureDispIid, true);
             }
             catch
             {
