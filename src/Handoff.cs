@@ -75,14 +75,14 @@ namespace DordeZo.OutlookAddin
             // skips this candidate.
             try { candidates.Add(Path.Combine(Path.GetDirectoryName(typeof(Handoff).Assembly.Location) ?? "", "TelvaDor.exe")); }
             catch { }
-            foreach (var root in new[] {
+            foreach (var (hive, view) in new[] {
                 (RegistryHive.CurrentUser, RegistryView.Default),
                 (RegistryHive.LocalMachine, RegistryView.Registry64),
                 (RegistryHive.LocalMachine, RegistryView.Registry32) })
             {
                 try
                 {
-                    using (var baseKey = RegistryKey.OpenBaseKey(root.Item1, root.Item2))
+                    using (var baseKey = RegistryKey.OpenBaseKey(hive, view))
                     using (var key = baseKey.OpenSubKey(WebsiteUninstallKey))
                     {
                         var location = key?.GetValue("InstallLocation") as string;
